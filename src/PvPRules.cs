@@ -169,7 +169,7 @@ internal static class PvPRules
     private static IEnumerable<CodeInstruction> Projectile_IsValidTarget(IEnumerable<CodeInstruction> codes)
     {
         return new CodeMatcher(codes)
-            .MatchStartForward(new(OpCodes.Callvirt, AccessTools.DeclaredMethod(typeof(Character), nameof(Character.IsPVPEnabled))))
+            .MatchStartForward(new CodeMatch(OpCodes.Callvirt, AccessTools.DeclaredMethod(typeof(Character), nameof(Character.IsPVPEnabled))))
             .ThrowIfInvalid("Unable to match IL sequence: Projectile_IsValidTarget")
             .Advance(1)
             .Insert(

@@ -5,7 +5,6 @@ using HarmonyLib;
 using Jotunn.Extensions;
 using Zen.Lib;
 using Zen.Lib.Config;
-using Routed = Zen.Lib.ZRoutedRpcExt;
 using UnityEngine;
 using Logging = Zen.Logging<GalvoVio.Plugin>;
 

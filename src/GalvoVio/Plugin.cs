@@ -4,7 +4,6 @@ using System.Text;
 using BepInEx;
 using BepInEx.Bootstrap;
 using HarmonyLib;
-using Jotunn.Entities;
 using Jotunn.Managers;
 using Jotunn.Utils;
 
@@ -13,8 +12,8 @@ using Zen.Lib;
 using Zen.Lib.Config;
 
 using UnityEngine;
-using static UnityEngine.GraphicsBuffer;
 using GalvoVio.Sections;
+using Fireplaces = GalvoVio.Sections.Fireplaces;
 
 namespace GalvoVio
 {
@@ -46,6 +45,7 @@ namespace GalvoVio
             ConfigSync += OnConfigSync;
 
             SpawnerRules.InitTerminal();
+            SetupItemCollidersOnShips();
         }
 
 
@@ -193,7 +193,7 @@ namespace GalvoVio
                 }
             }
 
-            if (PvPRules.Configs.PvPMode.Value != PvPRules.Mode.Default)
+            if (PvPRules.Configs.PvPMode.Value != PvPRules.Mode.Toggleable)
             {
                 descriptions.AppendLine(HelpInfo.Format(PvPRules.Configs.PvPMode, true));
             }
