@@ -200,7 +200,7 @@ namespace GalvoVio.Sections
                 if (prefab.TryGetComponent<ItemDrop>(out var item))
                 {
                     item.m_itemData.m_shared.m_teleportable
-                        = !Configs.TeleportItemsExclusive.Value.Contains(prefab.name, true);
+                        = Configs.TeleportItemsExclusive.Value.Contains(prefab.name, true);
                 }
             }
         }

@@ -311,6 +311,7 @@ public class Localization
         m_translations["item_teleport"] = "Teleport";
         m_translations["item_noteleport"] = "This item can't be teleported";
         m_translations["msg_broke"] = "$1 broke";
+        m_translations["piece_turret_target_everything"] = "everything";
     }
 
     /// <summary>Replaces each $token that has a translation, then $1, $2... with the words.</summary>

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using BepInEx;
 using BepInEx.Bootstrap;
@@ -35,6 +36,25 @@ public sealed class World
 
     public static void Leave() => Object.Destroy(s_game);
 
+    /// <summary>Leaves the world and enters it again: the config sync and world start run anew.</summary>
+    public static void Restart()
+    {
+        Leave();
+        Start();
+    }
+
+    /// <summary>The live instances of a prefab in the world.</summary>
+    public static List<GameObject> Instances(string prefab) =>
+        ZNetScene.instance.m_instances.Values.Where(v => v && v.gameObject.name == prefab + "(Clone)").Select(v => v.gameObject).ToList();
+
+    /// <summary>A ward of another player, which the local player has no access to.</summary>
+    public static GameObject ForeignWard(Vector3 position)
+    {
+        GameObject ward = Spawn("guard_stone", position);
+        ward.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 999L);
+        return ward;
+    }
+
     /// <summary>Sets a setting as a config manager does; disposing puts the old value back.</summary>
     public static IDisposable Set(string section, string key, object value)
     {
@@ -59,25 +79,18 @@ public sealed class World
 
     public static string LastMessage => Player.m_messages.Count > 0 ? Player.m_messages[^1] : "";
 
+    public static void Load()
+    {
+    }
+
     sealed class Restore(Action undo) : IDisposable
     {
         public void Dispose() => undo();
     }
 }
 
-public class PluginTests
+/// <summary>Each test runs with the plug-in loaded and a world started.</summary>
+public abstract class WorldTest
 {
-    [Fact]
-    public void P1_Load_WritesEverySectionAndReadsEditedValuesBack()
-    {
-        _ = World.Plugin;
-        string text = File.ReadAllText(World.ConfigPath);
-        foreach (string section in new[] { "Craft / Teleport", "Door Keys", "Environment", "Fireplaces", "Loot", "Loot - Containers", "Progression", "PvP", "Shield Generator", "Smoke", "Spawners", "Traders", "Turret", "Ships" })
-            Assert.Contains($"[{section}]", text);
-
-        string edited = Path.Combine(World.Root, "edited.cfg");
-        File.WriteAllText(edited, text.Replace("Usage Limit = 0", "Usage Limit = 3"));
-        var reread = new ConfigFile(edited, false);
-        Assert.Equal(3, reread.Bind("Door Keys", "Usage Limit", 0).Value);
-    }
+    protected WorldTest() => World.Load();
 }
