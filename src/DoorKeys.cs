@@ -366,7 +366,7 @@ namespace GalvoVio.Sections
             if (IsKeysUnlimited)
                 return;
 
-            if (!__instance.m_keyItem)
+            if (!__instance.m_keyItem.IsLimitedUseKey())
                 return;
 
             if (!__result)

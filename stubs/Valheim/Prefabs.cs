@@ -117,7 +117,8 @@ internal static class Prefabs
         firePit.GetComponent<Piece>().m_resources = new[] { Requirement(items["Stone"], 5), Requirement(items["Wood"], 2) };
         var candle = Make<Fireplace>("Candle_resin", Piece, null, typeof(Piece));
         candle.m_fuelItem = items["Resin"];
-        candle.m_maxFuel = 1f;
+        candle.m_maxFuel = 2f;
+        candle.m_startFuel = 2f;
         candle.m_canRefill = false;
         candle.m_canTurnOff = true;
         var kiln = Make<Smelter>("charcoal_kiln", Piece, null, typeof(Piece));

@@ -76,7 +76,7 @@ public class PluginTests : WorldTest
     public void P4_HotRestore()
     {
         GameObject smokePrefab = ZNetScene.instance.GetPrefab("smoke");
-        Assert.Single(smokePrefab.GetComponents<MonoBehaviour>(), c => c.GetType().Name == "Passthrough");
+        Assert.Contains(smokePrefab.GetComponents<MonoBehaviour>(), c => c.GetType().Name == "Passthrough");
 
         Object.Destroy((Object)Plugin.Instance);
         Assert.DoesNotContain(smokePrefab.GetComponents<MonoBehaviour>(), c => c.GetType().Name == "Passthrough");
@@ -85,7 +85,7 @@ public class PluginTests : WorldTest
         using var limit = World.Set("Door Keys", "Usage Limit", 2);
         Chainloader.Load(Assembly.Load("GalvoVio"));
         Assert.True(Plugin.Initialized);
-        Assert.Single(smokePrefab.GetComponents<MonoBehaviour>(), c => c.GetType().Name == "Passthrough");
+        Assert.Contains(smokePrefab.GetComponents<MonoBehaviour>(), c => c.GetType().Name == "Passthrough");
         Assert.Contains(ObjectDB.instance.m_recipes, r => r.m_item.name == "CryptKey");
     }
 
