@@ -248,12 +248,12 @@ public class Projectile : MonoBehaviour
         float damageScale = 1f;
         bool noDamage = damage <= 0f;
         if (!validTarget) return;
+        m_didHit = true;
         hit = new HitData();
         hit.m_damage = noDamage ? 0f : damage * damageScale;
         hit.m_attacker = owner;
         destructible.Damage(hit);
         hitCharacter = character != null;
         didDamage = hit.m_damage > 0f;
-        m_didHit = true;
     }
 }
