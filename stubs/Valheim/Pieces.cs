@@ -593,8 +593,8 @@ public class SpawnSystem : MonoBehaviour
     {
         GameObject creature = Object.Instantiate(critter.m_prefab, spawnPoint, Quaternion.identity);
         BaseAI baseAI = creature.GetComponent<BaseAI>();
-        if (baseAI != null && critter.m_huntPlayer) baseAI.SetHuntPlayer(true);
         if (baseAI is MonsterAI monsterAI) monsterAI.SetEventCreature(eventSpawner);
+        if (baseAI != null && critter.m_huntPlayer) baseAI.SetHuntPlayer(true);
         return true;
     }
 }
