@@ -15,9 +15,9 @@ namespace Jotunn
 
 namespace Jotunn.Utils
 {
-    public enum CompatibilityLevel { NotEnforced = 0, EveryoneMustHaveMod = 1, ServerMustHaveMod = 2, ClientMustHaveMod = 3 }
+    public enum CompatibilityLevel { ClientMustHaveMod = 3 }
 
-    public enum VersionStrictness { None = 0, Major = 1, Minor = 2, Patch = 3 }
+    public enum VersionStrictness { Patch = 3 }
 
     [AttributeUsage(AttributeTargets.Class)]
     public class NetworkCompatibilityAttribute : Attribute

@@ -100,12 +100,8 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0,
-        E = 101,
         RightShift = 303,
-        LeftShift = 304,
         RightControl = 305,
-        LeftControl = 306,
         LeftAlt = 308,
     }
 }

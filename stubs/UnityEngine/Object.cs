@@ -261,8 +261,6 @@ namespace UnityEngine
 
         public Transform root => parent ? parent.root : this;
 
-        public int childCount => m_children.Count;
-
         public Vector3 position
         {
             get => parent ? parent.position + m_localPosition : m_localPosition;
@@ -284,8 +282,6 @@ namespace UnityEngine
             GameObject.SetRoot(gameObject, !parent && !gameObject.m_destroyed);
             position = world;
         }
-
-        public Transform GetChild(int index) => m_children[index];
 
         public IEnumerator GetEnumerator() => m_children.ToList().GetEnumerator();
     }

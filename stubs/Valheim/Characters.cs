@@ -12,7 +12,6 @@ public interface IDestructible
 public class HitData
 {
     public float m_damage;
-    public Character m_attacker;
 }
 
 public class Character : MonoBehaviour, IDestructible
@@ -24,7 +23,6 @@ public class Character : MonoBehaviour, IDestructible
     public bool m_tamed;
     public ZNetView m_nview;
     public Collider m_collider;
-    public HitData m_lastHit;
     /// <summary>The messages shown to this character (the host reads them back).</summary>
     public List<string> m_messages = new();
 
@@ -47,7 +45,6 @@ public class Character : MonoBehaviour, IDestructible
 
     public void Damage(HitData hit)
     {
-        m_lastHit = hit;
         m_health -= hit.m_damage;
     }
 }
@@ -204,7 +201,7 @@ public class Attack
             if (s_hits[i].gameObject == m_character.gameObject) continue;
             GameObject hitObject = Projectile.FindHitObject(s_hits[i]);
             IDestructible destructible = hitObject ? hitObject.GetComponent<IDestructible>() : null;
-            destructible?.Damage(new HitData { m_damage = m_weapon.m_shared.m_damage, m_attacker = m_character });
+            destructible?.Damage(new HitData { m_damage = m_weapon.m_shared.m_damage });
         }
     }
 }
@@ -251,7 +248,6 @@ public class Projectile : MonoBehaviour
         m_didHit = true;
         hit = new HitData();
         hit.m_damage = noDamage ? 0f : damage * damageScale;
-        hit.m_attacker = owner;
         destructible.Damage(hit);
         hitCharacter = character != null;
         didDamage = hit.m_damage > 0f;

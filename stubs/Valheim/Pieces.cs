@@ -155,7 +155,7 @@ public class Switch : MonoBehaviour
     public string GetHoverText() => m_hoverText;
 }
 
-/// <summary>A smelter or kiln: ore (or wood) goes in through one switch, fuel through another; the queue and the fuel are kept in its ZDO.</summary>
+/// <summary>A smelter or kiln: ore (or wood) goes in through its switch; the queue and the fuel are kept in its ZDO.</summary>
 public class Smelter : MonoBehaviour
 {
     [Serializable]
@@ -168,17 +168,14 @@ public class Smelter : MonoBehaviour
     public ItemDrop m_fuelItem;
     public List<ItemConversion> m_conversion = new();
     public Switch m_addOreSwitch;
-    public Switch m_addWoodSwitch;
     public Switch m_emptyOreSwitch;
     public int m_maxOre = 10;
-    public int m_maxFuel = 10;
     ZNetView m_nview;
 
     void Awake()
     {
         m_nview = GetComponent<ZNetView>();
         if (m_addOreSwitch) m_addOreSwitch.m_onUse = OnAddOre;
-        if (m_addWoodSwitch) m_addWoodSwitch.m_onUse = OnAddFuel;
         if (m_emptyOreSwitch) m_emptyOreSwitch.m_onUse = OnEmpty;
     }
 
@@ -213,24 +210,6 @@ public class Smelter : MonoBehaviour
         user.GetInventory().RemoveOneItem(item);
         m_nview.GetZDO().Set(("item" + queued).GetStableHashCode(), item.m_dropPrefab.name);
         m_nview.GetZDO().Set(ZDOVars.s_queued, queued + 1);
-        return true;
-    }
-
-    bool OnAddFuel(Switch sw, Humanoid user, ItemDrop.ItemData item)
-    {
-        string fuelName = m_fuelItem.m_itemData.m_shared.m_name;
-        if (item != null && item.m_shared.m_name != fuelName || !user.GetInventory().HaveItem(fuelName))
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_wrongitem");
-            return false;
-        }
-        if (GetFuel() > m_maxFuel - 1)
-        {
-            user.Message(MessageHud.MessageType.Center, "$msg_itsfull");
-            return false;
-        }
-        user.GetInventory().RemoveItem(fuelName, 1);
-        m_nview.GetZDO().Set(ZDOVars.s_fuel, GetFuel() + 1f);
         return true;
     }
 
