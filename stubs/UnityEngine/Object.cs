@@ -78,7 +78,7 @@ namespace UnityEngine
             Type type = value.GetType();
             if (type.IsGenericType && value is IEnumerable && type.GetConstructor(new[] { typeof(IEnumerable<>).MakeGenericType(type.GetGenericArguments()[0]) }) is { } ctor)
                 return ctor.Invoke(new[] { value });
-            if (type.IsClass && type.IsSerializable)
+            if (type.IsClass && type.IsDefined(typeof(SerializableAttribute), false))
                 return s_memberwiseClone.Invoke(value, null);
             return value;
         }

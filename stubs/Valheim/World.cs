@@ -21,6 +21,7 @@ public class Game : MonoBehaviour
         Console.instance = new Console();
         ZNetScene.instance = new ZNetScene();
         ObjectDB.instance = new ObjectDB();
+        Localization.instance.SetLanguage("English");
         var environment = new GameObject("_Environment");
         environment.transform.SetParent(transform);
         environment.AddComponent<EnvMan>();
@@ -302,8 +303,6 @@ public class Localization
     public static Localization instance => s_instance ??= new Localization();
 
     public readonly Dictionary<string, string> m_translations = new();
-
-    Localization() => SetLanguage("English");
 
     public void SetLanguage(string language)
     {
