@@ -24,6 +24,7 @@ public sealed class World
     static World()
     {
         Paths.BepInExRootPath = Root;
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(Root, true);
         Plugin = Chainloader.Load(Assembly.Load("GalvoVio"))[0];
         Start();
     }
