@@ -63,6 +63,13 @@ public class CraftTeleportTests : WorldTest
         using (World.Set(Section, "Teleport Items - Exclusive", "NONE, Wood"))
             Assert.True(World.Give("Wood").IsTeleportable());
 
+        var flags = ObjectDB.instance.m_items.Select(p => p.GetComponent<ItemDrop>().m_itemData.m_shared).ToDictionary(s => s, s => s.m_teleportable);
+        using (World.Set(Section, "Teleport Items - Exclusive", "Flint"))
+            World.Restart();
+        Assert.True(flags.Keys.Single(s => s.m_name == "$item_flint").m_teleportable);
+        Assert.False(flags.Keys.Single(s => s.m_name == "$item_wood").m_teleportable);
+        foreach (var (shared, teleportable) in flags) shared.m_teleportable = teleportable;
+
         var vanillaGrid = new InventoryGrid { m_inventory = World.Give("Ironpit", "CryptKey") };
         vanillaGrid.UpdateGui(World.Player, null);
         Assert.Equal(new[] { false, true }, vanillaGrid.m_noTeleport);
