@@ -70,7 +70,6 @@ public class Humanoid : Character
     {
         if (item == null || IsItemEquiped(item)) return false;
         m_rightItem = item;
-        item.m_equipped = true;
         return true;
     }
 
@@ -78,7 +77,6 @@ public class Humanoid : Character
     {
         if (m_rightItem == item) m_rightItem = null;
         if (m_leftItem == item) m_leftItem = null;
-        item.m_equipped = false;
     }
 
     public bool IsItemEquiped(ItemDrop.ItemData item) => item != null && (m_rightItem == item || m_leftItem == item);

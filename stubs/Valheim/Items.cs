@@ -46,7 +46,6 @@ public class ItemDrop : MonoBehaviour
         public int m_stack = 1;
         public float m_durability = 100f;
         public int m_quality = 1;
-        public bool m_equipped;
         public float m_upgradeRoll;
         public GameObject m_dropPrefab;
 
@@ -173,7 +172,6 @@ public class Piece : MonoBehaviour
         public ItemDrop m_resItem;
         public int m_amount = 1;
         public int m_amountPerLevel = 1;
-        public bool m_recover = true;
     }
 }
 

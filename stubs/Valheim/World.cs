@@ -9,11 +9,8 @@ using Object = UnityEngine.Object;
 /// <summary>The world: its start builds the scene and spawns the local player; destroying it leaves the world.</summary>
 public class Game : MonoBehaviour
 {
-    public static Game instance;
-
     void Awake()
     {
-        instance = this;
         ZNet.instance = new ZNet();
         ZRoutedRpc.instance = new ZRoutedRpc();
         ZoneSystem.instance = new ZoneSystem();
@@ -57,7 +54,6 @@ public class Game : MonoBehaviour
         Console.instance = null;
         ZNetScene.instance = null;
         ObjectDB.instance = null;
-        instance = null;
     }
 }
 

@@ -58,9 +58,9 @@ namespace Zen.Compatibility
         [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
         public class DisableAttribute : Attribute
         {
-            public Type Type { get; }
-
-            public DisableAttribute(Type type) => Type = type;
+            public DisableAttribute(Type type)
+            {
+            }
         }
     }
 }
