@@ -223,7 +223,8 @@ public class Projectile : MonoBehaviour
         Character character = destr as Character;
         if (character == null || m_owner == null || !m_owner.IsPlayer()) return true;
         if (!character.IsPlayer() && !character.IsTamed()) return true;
-        return character.IsPVPEnabled();
+        // A player target is asked for its own PvP flag, a tame for the shooter's.
+        return (character.IsPlayer() ? character : m_owner).IsPVPEnabled();
     }
 
     public void OnHit(Collider collider, Vector3 hitPoint, bool water)

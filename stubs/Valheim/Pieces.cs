@@ -340,7 +340,7 @@ public class TombStone : MonoBehaviour
 
     void Awake() => m_container = GetComponent<Container>();
 
-    public string GetHoverText() => "$piece_tombstone\n" + m_container.GetHoverText();
+    public string GetHoverText() => "$piece_tombstone\n[<color=yellow><b>$KEY_Use</b></color>] $piece_container_open";
 
     /// <summary>An emptied tombstone goes away.</summary>
     public void UpdateDespawn()

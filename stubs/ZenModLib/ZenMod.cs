@@ -57,6 +57,8 @@ namespace Zen.Lib
         {
             if (s_patched) return;
             s_patched = true;
+            // A library loaded into a running world finds the world already started.
+            WorldRunning = ZNet.instance != null;
             var harmony = new Harmony("RenvoTro.Zen.ModLib");
             harmony.Patch(AccessTools.Method("HarmonyLib.MethodCreatorTools:EmitCallParameter"), postfix: new HarmonyMethod(typeof(GameHooks), nameof(RunOriginalByRef)));
             harmony.CreateClassProcessor(typeof(GameHooks)).Patch();

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -98,6 +99,7 @@ public class LootTests : WorldTest
         Assert.Equal(0, Uses(tomb));
 
         OpenAndClose(tomb);
+        Assert.Single(Regex.Matches(tomb.GetComponent<TombStone>().GetHoverText(), @"\$container_decay"));
         tomb.Interact(World.Player, false, false);
         Time.Advance(2f);
         Assert.True(tomb);

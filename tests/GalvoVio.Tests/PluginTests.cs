@@ -1,6 +1,9 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.Loader;
+using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Configuration;
 using HarmonyLib;
@@ -87,6 +90,32 @@ public class PluginTests : WorldTest
         Assert.True(Plugin.Initialized);
         Assert.Contains(smokePrefab.GetComponents<MonoBehaviour>(), c => c.GetType().Name == "Passthrough");
         Assert.Contains(ObjectDB.instance.m_recipes, r => r.m_item.name == "CryptKey");
+    }
+
+    /// <summary>Loads the library, the game and the plug-in anew, as a process where the plug-in comes into a running world.</summary>
+    sealed class FreshLoad : AssemblyLoadContext
+    {
+        static readonly string[] s_names = { "UnityEngine", "assembly_valheim", "BepInEx", "Jotunn", "ZenModLib", "GalvoVio", "GalvoVio.Tests" };
+
+        protected override Assembly Load(AssemblyName name) =>
+            s_names.Contains(name.Name) ? LoadFromAssemblyPath(Path.Combine(AppContext.BaseDirectory, name.Name + ".dll")) : null;
+    }
+
+    [Fact]
+    public void P4_FirstLoadIntoRunningWorld() =>
+        new FreshLoad().LoadFromAssemblyPath(typeof(PluginTests).Assembly.Location).GetType(typeof(PluginTests).FullName!)!
+            .GetMethod(nameof(LoadIntoRunningWorld), BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, new object[] { Path.Combine(World.Root, "first-load") });
+
+    static void LoadIntoRunningWorld(string root)
+    {
+        Paths.BepInExRootPath = root;
+        Directory.CreateDirectory(Paths.ConfigPath);
+        File.WriteAllText(Path.Combine(Paths.ConfigPath, Plugin.PluginGUID + ".cfg"), "[Door Keys]\nUsage Limit = 2\n");
+        new GameObject("_GameMain").AddComponent<Game>();
+        Chainloader.Load(typeof(Plugin).Assembly);
+        Assert.Contains(ZNetScene.instance.GetPrefab("smoke").GetComponents<MonoBehaviour>(), c => c.GetType().Name == "Passthrough");
+        Assert.Contains(ObjectDB.instance.m_recipes, r => r.m_item.name == "CryptKey");
+        Assert.All(new[] { "RPC_ResetTurret", "RPC_EjectShieldFuel", "RPC_SetKeyProximity" }, n => Assert.Contains(n.GetStableHashCode(), ZRoutedRpc.instance.m_functions.Keys));
     }
 
     [Fact]

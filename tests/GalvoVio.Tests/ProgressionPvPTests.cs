@@ -87,22 +87,30 @@ public class ProgressionPvPTests : WorldTest
                 attack.DoMeleeAttack();
             Assert.Equal((90f, 90f), (tame.m_health, player.m_health));
 
-            Projectile Harpoon()
+            Projectile Shoot(string weapon)
             {
-                var harpoon = new GameObject("harpoon").AddComponent<Projectile>();
-                harpoon.m_owner = player;
-                harpoon.m_weapon = player.GetInventory().GetItem("SpearChitin", -1, true);
-                harpoon.OnHit(tame.m_collider, tame.transform.position, false);
-                return harpoon;
+                var shot = new GameObject(weapon).AddComponent<Projectile>();
+                shot.m_owner = player;
+                shot.m_weapon = player.GetInventory().GetItem(weapon, -1, true);
+                shot.OnHit(tame.m_collider, tame.transform.position, false);
+                return shot;
             }
-            Assert.True(Harpoon().m_didHit);
+            Assert.True(Shoot("SpearChitin").m_didHit);
             Assert.Equal(90f, tame.m_health);
             using (World.Set("PvP", "Can Harpoon Tames", false))
-                Assert.False(Harpoon().m_didHit);
+                Assert.False(Shoot("SpearChitin").m_didHit);
+
+            player.SetPVP(true);
+            Shoot("Club");
+            Assert.Equal((90f, 80f), (tame.m_health, player.m_health));
+            using (World.Set("PvP", "Can Kill Tames", true))
+                Assert.True(Shoot("Club").m_didHit);
+            Assert.Equal((80f, 80f), (tame.m_health, player.m_health));
         }
         finally
         {
             Object.Destroy(tame.gameObject);
+            player.SetPVP(false);
             player.m_health = 100f;
         }
     }
