@@ -199,9 +199,10 @@ namespace GalvoVio.Sections
         {
             string key = doorKey.GetPrefabName();
             Logging<Plugin>.Info($"Init limited use key recipe: {key}");
-            if (!doorKey.m_itemData.m_shared.m_canBeReparied)
+            if (!doorKey.m_itemData.m_shared.m_canBeReparied
+                && (!CanUpgrade(doorKey.m_itemData) || Configs.Station.Value == Jotunn.Configs.CraftingStations.None))
             {
-                Logging<Plugin>.Info($"{key} can not be repaired, not configured or no repair station defined.");
+                Logging<Plugin>.Info($"{key} can not be repaired or upgraded, not configured or no station defined.");
                 return;
             }
 

@@ -107,6 +107,8 @@ internal static class Progression
     {
         // a dedicated server has no local player
         if (ZNet.instance.IsDedicated()) return;
+        // nor has a client while it loads or respawns
+        if (!Player.m_localPlayer) return;
         
         // if this is its own broadcast
         if (ZDOMan.GetSessionID() == sender) return;

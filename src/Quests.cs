@@ -69,6 +69,8 @@ internal static class Quests
   {
     // A dedicated server has no local player to flag.
     if (ZNet.instance.IsDedicated()) return;
+    // Nor has a client while it loads or respawns.
+    if (!Player.m_localPlayer) return;
     // The sender already added the key locally in SetKey, so its own broadcast is skipped.
     if (ZDOMan.GetSessionID() == sender) return;
     if (!Configs.PerPlayerQuests.Value || !IsPerPlayerQuestKey(key)) return;

@@ -101,8 +101,9 @@ internal static class TurretRules
             zdo.Set( ZDOVars.s_ammoType, string.Empty );
         }
 
-        // Assumes a local player exists, even when this runs from OnDestroyed or an RPC.
-        Player.m_localPlayer.Message( MessageHud.MessageType.TopLeft, $"$hud_remove {itemDrop.GetName()}", ammoCount, itemDrop.GetIcon() );
+        // A dedicated server has no local player to tell.
+        if( Player.m_localPlayer )
+            Player.m_localPlayer.Message( MessageHud.MessageType.TopLeft, $"$hud_remove {itemDrop.GetName()}", ammoCount, itemDrop.GetIcon() );
         return true;
     }
 
@@ -118,7 +119,7 @@ internal static class TurretRules
         var turret = turretGO.GetComponent<Turret>();
         // Short-circuits, so the first reset only ejects the ammo and a second reset clears the
         // trophies.
-        if( turret.EjectAmmo() || turret.ClearTrophies() )
+        if( (turret.EjectAmmo() || turret.ClearTrophies()) && Player.m_localPlayer )
             Player.m_localPlayer.Message( MessageHud.MessageType.Center, "$menu_modifier_default" );
     }
 

@@ -216,7 +216,7 @@ namespace GalvoVio.Sections.Fireplaces
       ref bool __runOriginal)
     {
       if (SparkEnabled)
-        __runOriginal = __runOriginal && !RequireSpark(__instance, null!) && !alt;
+        __runOriginal = __runOriginal && !alt && !RequireSpark(__instance, null!);
     }
 
     /// <summary>
@@ -240,7 +240,7 @@ namespace GalvoVio.Sections.Fireplaces
       ref bool __runOriginal)
     {
       if (SparkEnabled)
-        __runOriginal = __runOriginal && UseSwitch(__instance, null!) && !alt;
+        __runOriginal = __runOriginal && !alt && UseSwitch(__instance, null!);
     }
 
     [HarmonyPriority(Priority.Low)]

@@ -99,6 +99,14 @@ public class DoorKeyTests : WorldTest
             Assert.Null(recipe.m_craftingStation);
             Assert.NotNull(recipe.m_repairStation);
         }
+        using (World.Set(Section, "Repairable", false))
+        using (Limit(2))
+        {
+            Recipe recipe = ObjectDB.instance.m_recipes.Single(r => r.m_item.name == "CryptKey");
+            Assert.True(recipe.m_enabled);
+            Assert.NotNull(recipe.m_craftingStation);
+            Assert.EndsWith("\n$inventory_upgradebutton\n$piece_forge $msg_level 3", World.Give("CryptKey").GetAllItems()[0].GetTooltip());
+        }
         using (World.Set(Section, "Station", "None"))
         using (Limit(2))
             Assert.DoesNotContain(ObjectDB.instance.m_recipes, r => r.m_item.name == "CryptKey");

@@ -32,7 +32,7 @@ public class ProgressionPvPTests : WorldTest
     }
 
     [Fact]
-    public void Keys_AlwaysGlobal_PerPlayerOff_OwnBroadcastIgnored()
+    public void Keys_AlwaysGlobal_PerPlayerOff_OwnBroadcastIgnored_NoLocalPlayer()
     {
         using (World.Set("Progression", "Always Global Keys", "Defeated_Eikthyr"))
             World.Spawn<BossStone>("BossStone_Eikthyr").SetActivated(true, false);
@@ -45,6 +45,12 @@ public class ProgressionPvPTests : WorldTest
 
         ZRoutedRpc.instance.HandleRoutedRPC(ZDOMan.GetSessionID(), "RPC_SetKeyProximity", World.Player.transform.position, "own");
         Assert.False(World.Player.HaveUniqueKey("own"));
+
+        Player player = World.Player;
+        Player.m_localPlayer = null;
+        var error = Record.Exception(() => ZRoutedRpc.instance.HandleRoutedRPC(4242L, "RPC_SetKeyProximity", Vector3.zero, "while_loading"));
+        Player.m_localPlayer = player;
+        Assert.Null(error);
         World.Restart();
     }
 
