@@ -202,7 +202,7 @@ namespace GalvoVio.Sections
             if (!doorKey.m_itemData.m_shared.m_canBeReparied
                 && (!CanUpgrade(doorKey.m_itemData) || Configs.Station.Value == Jotunn.Configs.CraftingStations.None))
             {
-                Logging<Plugin>.Info($"{key} can not be repaired or upgraded, not configured or no station defined.");
+                Logging<Plugin>.Info($"{key} can not be repaired, not configured or no repair station defined.");
                 return;
             }
 
