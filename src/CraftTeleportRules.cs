@@ -370,10 +370,10 @@ namespace GalvoVio.Sections
 
                 // Worked example: current level 4 with setting 1 removes 2, giving level 2.
                 // Setting 0 leaves level 4. Setting -1 removes 4 and the result is clamped to 1.
-                int x = Configs.CraftRefineDowngradeLevels.Value;
-                var downgradeLevels = x switch
+                int configLevels = Configs.CraftRefineDowngradeLevels.Value;
+                var downgradeLevels = configLevels switch
                 {
-                    > 0 => x + 1, // remove 2+ (total) because we are decrementing 1 before this section (1+x) 
+                    > 0 => configLevels + 1, // remove 2+ (total) because we are decrementing 1 before this section (1+x) 
                     0 => 0, // remove 0 so we cancel out the decrement
                     _ => currentLevel // remove all levels so we pass the level in as the downgrade levels
                 };

@@ -126,9 +126,9 @@ internal static class Quests
     // ReSharper disable once InconsistentNaming
     static bool SetGlobalKey(CodeInstruction c)
     {
-      var getGlobalKey = AccessTools.DeclaredMethod(typeof(ZoneSystem), nameof(ZoneSystem.SetGlobalKey),
+      var setGlobalKey = AccessTools.DeclaredMethod(typeof(ZoneSystem), nameof(ZoneSystem.SetGlobalKey),
         new[] { typeof(string) });
-      return c.opcode == OpCodes.Callvirt && Equals(c.operand, getGlobalKey);
+      return c.opcode == OpCodes.Callvirt && Equals(c.operand, setGlobalKey);
     }
 
     // ReSharper disable once InconsistentNaming

@@ -52,9 +52,9 @@ internal static class CampfireRules
 
     private static bool IsOverlapCharacter( Fireplace fireplace )
     {
-        var wnt_transform = fireplace.transform;
-        var position = wnt_transform.position;
-        var rotation = wnt_transform.rotation;
+        var transform = fireplace.transform;
+        var position = transform.position;
+        var rotation = transform.rotation;
         var halfExtents = Vector3.one;
 
         if( fireplace.TryGetComponent<WearNTear>( out var wearNTear ) )

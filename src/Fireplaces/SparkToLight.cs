@@ -74,11 +74,11 @@ namespace GalvoVio.Sections.Fireplaces
       {
         var queueSize = smelter.GetQueueSize();
         var fuel = smelter.GetFuel();
-        var message = (isOre && fuel > 0f && queueSize <= 0) || (!isOre && fuel <= 0f && queueSize > 0);
+        var isFuelEmpty = (isOre && fuel > 0f && queueSize <= 0) || (!isOre && fuel <= 0f && queueSize > 0);
         // When adding ore, the fuel item is checked against the sparkable list in place of the ore
         // item.
         if (isOre) item = fuelItem.m_itemData;
-        return RequireSpark(item, fuelItem, message);
+        return RequireSpark(item, fuelItem, isFuelEmpty);
       }
 
       // Fuel only and no conversions: a spark is needed only when the fuel is empty.
