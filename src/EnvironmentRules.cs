@@ -33,10 +33,10 @@ namespace GalvoVio.Sections
             public static readonly ConfigEntry<bool> ShowDayNumber = Config.Define(true, SECTION_ENVIRONMENT, "Show Day Number", false, "Display the day number each morning. (Vanilla: true)");
 
             /// <summary>
-            /// The definition assigns the field to itself as well. -1 skips the setter entirely, so
-            /// values that were already changed stay in place until logout.
+            /// -1 skips the setter entirely, so values that were already changed stay in place until
+            /// logout.
             /// </summary>
-            public static readonly ConfigEntry<int> SnowStormParticlesMax = SnowStormParticlesMax = Config.Define(true, SECTION_ENVIRONMENT, "SnowStorm Particles Max", -1, Config.AcceptRange(-1, 5000),
+            public static readonly ConfigEntry<int> SnowStormParticlesMax = Config.Define(true, SECTION_ENVIRONMENT, "SnowStorm Particles Max", -1, Config.AcceptRange(-1, 5000),
                 "Set the snow max particles (Vanilla: 2000-5000)\r\n" +
                 "Set to -1 to disable this setting and use vanilla values\r\n" +
                 "[logout required to revert to vanilla]");
@@ -145,8 +145,7 @@ namespace GalvoVio.Sections
             {
                 if(child.name.Contains("SnowStorm"))
                 {
-                    var env = child.gameObject;
-                    SetMaxParticles((env), max);
+                    SetMaxParticles(child.gameObject, max);
                 }
             }
 

@@ -43,10 +43,9 @@ internal static class SmokeRules
   {
     // FindObjectsOfTypeAll also returns prefab assets that are not in a scene, so the component is
     // added to the prefabs themselves and copied into later instances.
-    var smoke = Resources.FindObjectsOfTypeAll<Smoke>();
-    foreach (Smoke fireplace in smoke)
+    foreach (var smoke in Resources.FindObjectsOfTypeAll<Smoke>())
     {
-      var root = fireplace.transform.root;
+      var root = smoke.transform.root;
 
       // The root collider is the one handed to Physics.IgnoreCollision; without it there is
       // nothing to exempt, so this smoke is left with normal collisions.

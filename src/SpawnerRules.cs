@@ -54,13 +54,12 @@ internal static class SpawnerRules
     {
       // Appends every biome value the fixed order lacks, so each one gets config entries. They are
       // inserted before Ocean so Ocean stays last in the file.
-      foreach (var enumBiomeVar in Enum.GetValues(typeof(Heightmap.Biome)))
+      foreach (Heightmap.Biome biome in Enum.GetValues(typeof(Heightmap.Biome)))
       {
         // None and All are not real biomes. They are skipped so no config is generated for them.
-        if (enumBiomeVar is Heightmap.Biome.None or Heightmap.Biome.All)
+        if (biome is Heightmap.Biome.None or Heightmap.Biome.All)
           continue;
 
-        var biome = (Heightmap.Biome)enumBiomeVar;
         if (!BiomeOrder.Contains(biome))
           BiomeOrder.Insert(BiomeOrder.Count - 1, biome);
       }

@@ -70,7 +70,7 @@ internal static class TraderRules
   {
     // Items are compared by prefab reference, so an existing stock entry is never duplicated or
     // repriced.
-    if (trader.m_items.Any<Trader.TradeItem>((Trader.TradeItem item) => item.m_prefab == addItem))
+    if (trader.m_items.Any(item => item.m_prefab == addItem))
     {
       $"Item already exists: {addItem.GetPrefabName()}".Info();
       return;
