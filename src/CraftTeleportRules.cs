@@ -373,7 +373,7 @@ namespace GalvoVio.Sections
                 int configLevels = Configs.CraftRefineDowngradeLevels.Value;
                 var downgradeLevels = configLevels switch
                 {
-                    > 0 => configLevels + 1, // remove 2+ (total) because we are decrementing 1 before this section (1+x) 
+                    > 0 => configLevels + 1, // remove 2+ (total) because we are decrementing 1 before this section (1+configLevels) 
                     0 => 0, // remove 0 so we cancel out the decrement
                     _ => currentLevel // remove all levels so we pass the level in as the downgrade levels
                 };
